@@ -717,10 +717,10 @@ namespace LogAccessor
             PInvokeAPI.GetPrivateProfileStringA(Constant.DB_SECTION_DBSERVER, Constant.DB_DATABASENAME, "", sbDatabaseName, Constant.MAX_PATH, m_strOfcServerINI);
             m_DBInfo.strDatabase = sbDatabaseName.ToString();
 
-            PInvokeAPI.GetPrivateProfileStringA(Constant.DB_DATABASENAME, Constant.DB_MINCONN, "5", sbMinConn, Constant.MAX_PATH, m_strOfcServerINI);
+            PInvokeAPI.GetPrivateProfileStringA(Constant.DB_SECTION_DBSERVER, Constant.DB_MINCONN, "5", sbMinConn, Constant.MAX_PATH, m_strOfcServerINI);
             m_DBInfo.nMinConn = int.Parse(sbMinConn.ToString());
 
-            PInvokeAPI.GetPrivateProfileStringA(Constant.DB_DATABASENAME, Constant.DB_MAXCONN, "15", sbMaxConn, Constant.MAX_PATH, m_strOfcServerINI);
+            PInvokeAPI.GetPrivateProfileStringA(Constant.DB_SECTION_DBSERVER, Constant.DB_MAXCONN, "15", sbMaxConn, Constant.MAX_PATH, m_strOfcServerINI);
             m_DBInfo.nMaxConn = int.Parse(sbMaxConn.ToString());
 
             m_DBInfo.nSQLAuthMode = PInvokeAPI.GetPrivateProfileIntA(Constant.DB_SECTION_DBSERVER, Constant.DB_SQLAUTHMODE, nDBAuthMode, m_strOfcServerINI);

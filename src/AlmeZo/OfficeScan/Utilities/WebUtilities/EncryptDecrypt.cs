@@ -165,6 +165,23 @@ namespace AlmeZo.OfficeScan.Utilities.WebUtilities
 
     }
 
+    /// <summary>
+    /// Decrypts a setting written by KeyHelper.encrypt with either title; text without a title
+    /// comes back unchanged.
+    /// </summary>
+    internal class EncryptDecrypt
+    {
+        public string NewDecryptStr(string text)
+        {
+            KeyHelper keyHelper = new KeyHelper();
+            if (text.StartsWith(KeyHelper.CRYPT_TITLE_NG_S))
+            {
+                keyHelper.set_use_skos_s(true);
+            }
+            keyHelper.decrypt(ref text);
+            return text;
+        }
+    }
 
 }
 
