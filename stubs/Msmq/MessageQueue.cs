@@ -12,7 +12,7 @@ namespace System.Messaging
 {
     public enum QueueAccessMode
     {
-        Receive = 32
+        Receive
     }
 
     public delegate void ReceiveCompletedEventHandler(object sender, ReceiveCompletedEventArgs e);

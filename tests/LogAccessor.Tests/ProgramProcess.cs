@@ -4,6 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Xunit;
+
+// the tests start processes; started from parallel tests, Mono's Process.Start can mix up their pipes
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LogAccessor.Tests
 {
