@@ -95,6 +95,8 @@ namespace LogAccessor.Tests
 
         private static void KillTree(int pid)
         {
+            // the children are found first and ended after their parent, so a supervisor can't start them again
+            var children = new List<int>();
             foreach (string dir in Directory.GetDirectories("/proc").Where(dir => Path.GetFileName(dir).All(Char.IsDigit)))
             {
                 try
@@ -102,7 +104,7 @@ namespace LogAccessor.Tests
                     string stat = File.ReadAllText(Path.Combine(dir, "stat"));
                     if (int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) == pid)
                     {
-                        KillTree(int.Parse(Path.GetFileName(dir)));
+                        children.Add(int.Parse(Path.GetFileName(dir)));
                     }
                 }
                 catch (IOException)
@@ -118,6 +120,7 @@ namespace LogAccessor.Tests
             {
                 // ended already
             }
+            children.ForEach(KillTree);
         }
     }
 }

@@ -70,32 +70,36 @@ namespace LogAccessor.Tests
                 "", computer + "-2", "EICAR", "b.com", "", "3", "" };
         }
 
-        private void AssertVirusRowsCopied(string computer, int sqlFrom)
+        /// <summary>
+        /// Asserts the two rows of VirusRows and waits for their trigger, so that it can't fall into
+        /// another test's output.
+        /// </summary>
+        private void AssertVirusRowsCopied(string computer, int sqlFrom, int pipeFrom)
         {
             var rows = m_Worker.SqlServer.WaitFor("ComputerName=" + computer + "-", sqlFrom, 2);
             Assert.Equal(new[] {
                 "TBL_VIRUS_LOG: ClientGUID=a1b2c3d4-0000-0000-0000-000000000001, ComputerName=" + computer + "-1, VirusName=EICAR, FileName=eicar.com, ActionResult=1, ScanType=2, LogTime=2026-12-13 10:20:30",
                 "TBL_VIRUS_LOG: ClientGUID=NULL, ComputerName=" + computer + "-2, VirusName=EICAR, FileName=b.com, ActionResult=0, ScanType=3, LogTime=NULL" }, rows);
+            Assert.Equal(Trigger + "1, 0", m_Worker.PipeServer.WaitFor(Trigger, pipeFrom)[0]);
         }
 
         [Fact]
         public void VirusRowsAreCopiedWithTheirTypesAndTriggerTheCheck()
         {
-            int sqlFrom = m_Worker.SqlServer.LineCount, pipeFrom = m_Worker.PipeServer.LineCount;
+            int sqlFrom = m_Worker.SqlServer.LineCount, pipeFrom = m_Worker.PipeServer.LineCount, workerFrom = m_Worker.Worker.LineCount;
             var message = new[] { "BCT_TABLE", "TBL_VIRUS_LOG", "1", "7" };
             m_Worker.Put(message.Concat(VirusRows("V1")).ToArray());
-            AssertVirusRowsCopied("V1", sqlFrom);
-            m_Worker.Worker.WaitFor("2 records of table [TBL_VIRUS_LOG] were copied");
-            Assert.Equal(Trigger + "1, 0", m_Worker.PipeServer.WaitFor(Trigger, pipeFrom)[0]);
+            AssertVirusRowsCopied("V1", sqlFrom, pipeFrom);
+            m_Worker.Worker.WaitFor("2 records of table [TBL_VIRUS_LOG] were copied", workerFrom);
         }
 
         [Fact]
         public void Protocol3ColumnNamesAreSkipped()
         {
-            int sqlFrom = m_Worker.SqlServer.LineCount;
+            int sqlFrom = m_Worker.SqlServer.LineCount, pipeFrom = m_Worker.PipeServer.LineCount;
             var message = new[] { "BCT_TABLE", "TBL_VIRUS_LOG", "3", "7", "ClientGUID", "ComputerName", "VirusName", "FileName", "ActionResult", "ScanType", "LogTime" };
             m_Worker.Put(message.Concat(VirusRows("V3")).ToArray());
-            AssertVirusRowsCopied("V3", sqlFrom);
+            AssertVirusRowsCopied("V3", sqlFrom, pipeFrom);
         }
 
         [Fact]
