@@ -68,7 +68,7 @@ namespace LogAccessor
                 bool bIsStop = false;
                 m_nNumOfChildProc = 0;
                 m_bRunAsChildProc = false;
-                EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow);
+                EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow);
                 EventWaitHandleSecurity security = new EventWaitHandleSecurity();
                 security.AddAccessRule(rule);
 
@@ -294,6 +294,10 @@ namespace LogAccessor
 
                                 OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Recreated child process...");
                             }
+                            else
+                            {// not started again: wait no more on its signaled handle
+                                waitHandles[rIndex] = new ManualResetEvent(false);
+                            }
                         }
                     }
                 }
@@ -317,14 +321,14 @@ namespace LogAccessor
             // get parameters
             // 1. MessageQueue configurations
 
-            if (strMQCfgFilePath.Length == 0)
+            if (String.IsNullOrEmpty(strMQCfgFilePath))
             {
                 strMQCfgFilePath = ".\\";
                 strMQCfgFilePath += Constant.XML_LOG_ACCESSOR_CFG;
                 Path.GetFullPath(strMQCfgFilePath);
             }
 
-            if (strDBCfgFilePath.Length == 0)
+            if (String.IsNullOrEmpty(strDBCfgFilePath))
             {
                 strDBCfgFilePath = ".\\";
                 strDBCfgFilePath += Constant.OFCSERVER_INI;
@@ -554,7 +558,7 @@ namespace LogAccessor
                 }
                 catch (SqlException e)
                 {
-                    if (e.Message.Contains("Timeout") && i < 3)
+                    if (e.Message.Contains("Timeout") && i < 2)
                     {
                         continue;
                     }
@@ -565,6 +569,10 @@ namespace LogAccessor
                 catch (Exception e)
                 {
                     OfcDbg.DLOGEX(LOG_LEVEL_ERROR, LOG_MODULE, OfcDbg.GetCallerInfo(), "Err: An exception occurred at Open Connection.: {0}", e.Message);
+                    if (i == 2)
+                    {
+                        return;
+                    }
                 }
             }
 

@@ -17,7 +17,7 @@ namespace LogAccessor.Tests
         }
 
         [Fact]
-        public void NewDecryptStrDecryptsBothTitlesAndLeavesPlainText()
+        public void NewDecryptStrDecryptsBothTitlesAndLeavesPlainAndMalformedText()
         {
             using (RegistryKey data = Registry.LocalMachine.CreateSubKey(DataKey))
             {
@@ -38,6 +38,8 @@ namespace LogAccessor.Tests
                 Assert.Equal("sa", encryptDecrypt.NewDecryptStr(ng));
                 Assert.Equal("p@ssw0rd", encryptDecrypt.NewDecryptStr(ngs));
                 Assert.Equal("plain", encryptDecrypt.NewDecryptStr("plain"));
+                // a malformed ciphertext comes back as it was, not cut
+                Assert.Equal(KeyHelper.CRYPT_TITLE_NG + "0123456789" + "06", encryptDecrypt.NewDecryptStr(KeyHelper.CRYPT_TITLE_NG + "0123456789" + "06"));
             }
             finally
             {

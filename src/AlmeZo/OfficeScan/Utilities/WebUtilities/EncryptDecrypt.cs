@@ -133,15 +133,15 @@ namespace AlmeZo.OfficeScan.Utilities.WebUtilities
                         return;
                     }
 
-                    targetstring = targetstring.Substring(titlelength);
-                    targetstring = targetstring.Substring(0, targetstring.Length - 2); //remove padding
+                    string hexstring = targetstring.Substring(titlelength);
+                    hexstring = hexstring.Substring(0, hexstring.Length - 2); //remove padding
                     
 
                     aesProvider.Key = keyBytes;
                     aesProvider.IV = ivBytes;
                     aesProvider.Mode = CipherMode.CBC;
                     aesProvider.Padding = PaddingMode.PKCS7;
-                    byte[] decryptedData = targetstring.HexToByte();
+                    byte[] decryptedData = hexstring.HexToByte();
 
                     using (ICryptoTransform decryptContext = aesProvider.CreateDecryptor())
                     {
