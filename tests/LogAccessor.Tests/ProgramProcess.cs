@@ -52,6 +52,18 @@ namespace LogAccessor.Tests
             get { lock (m_Lines) { return m_Lines.Count; } }
         }
 
+        /// <summary>
+        /// The user and system time that the process has taken, in clock ticks (a hundredth of a second).
+        /// </summary>
+        public long CpuTicks
+        {
+            get
+            {
+                string[] stat = StatFields("/proc/" + m_Process.Id);
+                return long.Parse(stat[11]) + long.Parse(stat[12]);
+            }
+        }
+
         public List<string> LinesFrom(int from)
         {
             lock (m_Lines)
@@ -101,8 +113,7 @@ namespace LogAccessor.Tests
             {
                 try
                 {
-                    string stat = File.ReadAllText(Path.Combine(dir, "stat"));
-                    if (int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) == pid)
+                    if (int.Parse(StatFields(dir)[1]) == pid)
                     {
                         children.Add(int.Parse(Path.GetFileName(dir)));
                     }
@@ -121,6 +132,15 @@ namespace LogAccessor.Tests
                 // ended already
             }
             children.ForEach(KillTree);
+        }
+
+        /// <summary>
+        /// The fields of a /proc/[pid]/stat file after the command name: state, ppid, ...
+        /// </summary>
+        private static string[] StatFields(string dir)
+        {
+            string stat = File.ReadAllText(Path.Combine(dir, "stat"));
+            return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
         }
     }
 }

@@ -19,15 +19,6 @@ namespace LogAccessor.Tests
             }
         }
 
-        /// <summary>
-        /// The user and system time that a process has taken, in clock ticks (a hundredth of a second).
-        /// </summary>
-        private static long CpuTicks(int pid)
-        {
-            string[] stat = File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Split(' ');
-            return long.Parse(stat[12]) + long.Parse(stat[13]);
-        }
-
         [Fact]
         public void WorkerThatEndsWithZeroIsNotStartedAgainNorWaitedOn()
         {
@@ -54,12 +45,10 @@ namespace LogAccessor.Tests
             {
                 using (ProgramProcess supervisor = new ProgramProcess("LogAccessor.exe", "/mqcfg LogAccessorCfg.xml /dbcfg \"" + ini + "\" /numproc 1"))
                 {
-                    string command = supervisor.WaitFor("Create Child Process command")[0];
                     supervisor.WaitFor("Main <<");
-                    int pid = int.Parse(command.Substring(command.LastIndexOf(' ') + 1));
-                    long before = CpuTicks(pid);
+                    long before = supervisor.CpuTicks;
                     Thread.Sleep(2000);
-                    Assert.True(CpuTicks(pid) - before < 50, "the supervisor spins");
+                    Assert.True(supervisor.CpuTicks - before < 50, "the supervisor spins");
                     Assert.DoesNotContain(supervisor.LinesFrom(0), line => line.Contains("Recreated"));
                 }
             }
