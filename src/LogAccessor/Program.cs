@@ -170,9 +170,9 @@ namespace LogAccessor
                     {
                         OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Named event [{0}] does not exist", StopEventName);
                     }
-                    catch (Exception bejesue)
+                    catch (Exception ex)
                     {
-                        OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "An exception occurred when opening an existing event object: {0}", bejesue.Message);
+                        OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "An exception occurred when opening an existing event object: {0}", ex.Message);
                     }
                 }
                 else if (bFoundArg == true && !m_bRunAsChildProc)
@@ -271,9 +271,9 @@ namespace LogAccessor
                                 {
                                     OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Named event [{0}] does not exist", StopEventNameForChild);
                                 }
-                                catch (Exception bejesue)
+                                catch (Exception ex)
                                 {
-                                    OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "An exception occurred when opening an existing event object: {0}", bejesue.Message);
+                                    OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "An exception occurred when opening an existing event object: {0}", ex.Message);
                                 }
                             }
                             break;
