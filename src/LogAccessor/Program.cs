@@ -437,7 +437,7 @@ namespace LogAccessor
                 con.Close();
             }
         }
-        private DataTable GetLogTableScheam(string strTableName)
+        private DataTable GetLogTableSchema(string strTableName)
         {
             DataTable dt = null;
             if (m_logTableSchemas.ContainsKey(strTableName))
@@ -604,7 +604,7 @@ namespace LogAccessor
                             }
                         }
 
-                        DestDataTable = GetLogTableScheam(strTableName).Clone();
+                        DestDataTable = GetLogTableSchema(strTableName).Clone();
                         bulkCopy.DestinationTableName = strTableName;
                         bulkCopy.BatchSize = 1000;
 
