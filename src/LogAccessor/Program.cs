@@ -179,7 +179,7 @@ namespace LogAccessor
                 {
                     if (m_nNumOfChildProc == Constant.SYSTEM_DEFAULT_CHILDPROCESS)
                     {
-                        m_nNumOfChildProc = (short)Environment.ProcessorCount;
+                        m_nNumOfChildProc = Environment.ProcessorCount;
                         if (m_nNumOfChildProc <= 0)
                         {
                             m_nNumOfChildProc = 1;
@@ -453,35 +453,35 @@ namespace LogAccessor
             {
                 case "String":
                 case "string":
-                    row[col.ColumnName] = (string)v;
+                    row[col.ColumnName] = strVal;
                     break;
                 case "Int32":
                     if (strVal.Length > 0)
-                        row[col.ColumnName] = int.Parse((string)v);
+                        row[col.ColumnName] = int.Parse(strVal);
                     else
                         row[col.ColumnName] = 0;
                     break;
                 case "Int16":
                     if (strVal.Length > 0)
-                        row[col.ColumnName] = Int16.Parse((string)v);
+                        row[col.ColumnName] = Int16.Parse(strVal);
                     else
                         row[col.ColumnName] = (Int16)0;
                     break;
                 case "Int64":
                     if (strVal.Length > 0)
-                        row[col.ColumnName] = Int64.Parse((string)v);
+                        row[col.ColumnName] = Int64.Parse(strVal);
                     else
                         row[col.ColumnName] = (Int64)0;
                     break;
                 case "DateTime":
                     if (strVal.Length > 0)
-                        row[col.ColumnName] = DateTime.ParseExact((string)v, "yyyy'-'M'-'d H':'m':'s", null);
+                        row[col.ColumnName] = DateTime.ParseExact(strVal, "yyyy'-'M'-'d H':'m':'s", null);
                     else
                         row[col.ColumnName] = System.DBNull.Value;
                     break;
                 case "Guid":
                     if (strVal.Length > 0)
-                        row[col.ColumnName] = new Guid((string)v);
+                        row[col.ColumnName] = new Guid(strVal);
                     else
                         row[col.ColumnName] = System.DBNull.Value;
                     break;
@@ -507,7 +507,7 @@ namespace LogAccessor
                                 OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Info: End of data");
                                 break;
                             }
-                            OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Info: column[{0}] value[{1}]", Col.ColumnName, (string)iterator.Current);
+                            OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Info: column[{0}] value[{1}]", Col.ColumnName, iterator.Current);
                             BindData(ref row, Col, iterator.Current);
                             bRet = true;
                         }
@@ -583,7 +583,7 @@ namespace LogAccessor
 
                 try
                 {
-                    IEnumerator iterator = strMessage.Split(((char)Constant.LOG_DATA_DELIMITER)).GetEnumerator();
+                    IEnumerator iterator = strMessage.Split(Constant.LOG_DATA_DELIMITER).GetEnumerator();
                     iterator.MoveNext();
                     string strTableType = (string)iterator.Current;
                     OfcDbg.DLOGEX(LOG_LEVEL_INFO, LOG_MODULE, OfcDbg.GetCallerInfo(), "Info: BCT[{0}] Length={1}", strTableType, strTableType.Length);
@@ -748,7 +748,7 @@ namespace LogAccessor
 		    m_DBInfo.ConnectionBuilder.InitialCatalog = m_DBInfo.strDatabase;
 		    m_DBInfo.ConnectionBuilder.UserID = m_DBInfo.strUser;
 		    m_DBInfo.ConnectionBuilder.Password = m_DBInfo.strPassword;
-		    m_DBInfo.ConnectionBuilder.IntegratedSecurity = (m_DBInfo.nSQLAuthMode == Constant.SQL_SETUP_AUTH_MODE_WIN)? true : false;
+		    m_DBInfo.ConnectionBuilder.IntegratedSecurity = m_DBInfo.nSQLAuthMode == Constant.SQL_SETUP_AUTH_MODE_WIN;
 		    m_DBInfo.ConnectionBuilder.MinPoolSize = m_DBInfo.nMinConn;
 		    m_DBInfo.ConnectionBuilder.MaxPoolSize = m_DBInfo.nMaxConn;
 		    m_DBInfo.ConnectionBuilder.Pooling = true;
