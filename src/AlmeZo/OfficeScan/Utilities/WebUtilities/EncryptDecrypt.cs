@@ -14,7 +14,7 @@ namespace AlmeZo.OfficeScan.Utilities.WebUtilities
         private static readonly string REG_SKOS = "skos";
         private static readonly string REG_SKOS_S = "skos_s";
 
-        private string perserverkey = new String("".ToCharArray());
+        private string perserverkey = String.Empty;
         private int aes_block_size = 16;
         private int perserverkey_size = 48;
         private bool use_skos_s = false;
@@ -27,7 +27,7 @@ namespace AlmeZo.OfficeScan.Utilities.WebUtilities
                 {
                     if (dataKey != null)
                     {
-                        string hexStr = new string("".ToCharArray());
+                        string hexStr;
 
                         if (use_skos_s)
                         {
