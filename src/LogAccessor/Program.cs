@@ -253,7 +253,7 @@ namespace LogAccessor
                                 string StopEventNameForChild = GetChildStopEventName(Process.GetCurrentProcess().Id);
                                 try
                                 {
-                                    EventWaitHandle myEvent = EventWaitHandle.OpenExisting(GetChildStopEventName(Process.GetCurrentProcess().Id), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize);
+                                    EventWaitHandle myEvent = EventWaitHandle.OpenExisting(StopEventNameForChild, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize);
                                     if (myEvent != null)
                                     {
                                         if (myEvent.Set() == false)
